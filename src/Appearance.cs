@@ -37,13 +37,13 @@ internal static class Appearance
                     float hem = vertexHeights is not null && vertexHeights[i] >= 0f ? vertexHeights[i] : i / source.width / (float)(source.height - 1);
                     // Warp is 1 at the lowest point and reaches 0 at hem .48, so only the lower
                     // part of the cape is shifted.
-                    float warp = 1f - Mathf.SmoothStep(0f, .48f, hem);
+                    float warp = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, .48f, hem));
                     pixels[i] = Recolor(p, guck, warp);
                     // Guck glow follows the warp and brightness. Leech glow is full below
                     // grayscale .12 and gone above .52. Both are scaled by alpha.
                     glowPixels[i] = guck
                         ? new Color(.32f, .56f, .035f, 1) * (warp * p.a * (.5f + p.grayscale * .5f))
-                        : new Color(.4f, .025f, .018f, 1) * ((1f - Mathf.SmoothStep(.12f, .52f, p.grayscale)) * p.a);
+                        : new Color(.4f, .025f, .018f, 1) * ((1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.12f, .52f, p.grayscale))) * p.a);
                 }
                 source.SetPixels(pixels);
                 source.Apply();
@@ -67,7 +67,7 @@ internal static class Appearance
         float tone = Mathf.Clamp01(original.grayscale);
         Color target = guck
             ? Color.Lerp(new Color(.045f, .048f, .043f), new Color(.30f, .48f, .04f), hem)
-            : Color.Lerp(new Color(.19f, .23f, .15f), new Color(.60f, .075f, .06f), 1f - Mathf.SmoothStep(.12f, .52f, tone));
+            : Color.Lerp(new Color(.19f, .23f, .15f), new Color(.60f, .075f, .06f), 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.12f, .52f, tone)));
         // The brightness factor runs from .30 at black to 1.40 at white. For example, tone .5
         // gives .85.
         Color r = target * (.30f + tone * 1.10f);
@@ -160,7 +160,7 @@ internal static class Appearance
         Texture2D icon = new((int)r.width, (int)r.height, TextureFormat.RGBA32, false);
         Color[] pixels = read.GetPixels((int)r.x, (int)r.y, (int)r.width, (int)r.height);
         for (int i = 0; i < pixels.Length; i++)
-            pixels[i] = Recolor(pixels[i], guck, 1f - Mathf.SmoothStep(0, .4f, i / icon.width / (float)icon.height));
+            pixels[i] = Recolor(pixels[i], guck, 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, .4f, i / icon.width / (float)icon.height)));
         icon.SetPixels(pixels);
         icon.Apply();
         // Only the full readable copy is destroyed. The cropped icon is kept.
