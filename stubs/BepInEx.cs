@@ -10,7 +10,6 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version) => this.GUID = GUID;
@@ -21,7 +20,7 @@ namespace BepInEx
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         // BepInEx keeps each plug-in's settings in BepInEx/config/<GUID>.cfg under the game's folder.
-        protected BaseUnityPlugin() => Config = new(Path.Combine("BepInEx", "config", GetType().GetCustomAttribute<BepInPlugin>()!.GUID + ".cfg"));
+        protected BaseUnityPlugin() => Config = new($"BepInEx/config/{GetType().GetCustomAttribute<BepInPlugin>().GUID}.cfg");
 
         public ConfigFile Config { get; }
     }
@@ -52,6 +51,6 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T>(T value)
     {
-        public T Value { get; set; } = value;
+        public T Value { get; } = value;
     }
 }

@@ -6,13 +6,11 @@ using UnityEngine;
 public class ObjectDB : MonoBehaviour
 {
     private readonly Dictionary<string, GameObject> itemsByName = new();
-    public static ObjectDB instance;
     public List<GameObject> m_items = new();
     public List<Recipe> m_recipes = new();
 
     private void Awake()
     {
-        instance = this;
         foreach (GameObject item in m_items) itemsByName[item.name] = item;
     }
 
@@ -22,12 +20,10 @@ public class ObjectDB : MonoBehaviour
 public class ZNetScene : MonoBehaviour
 {
     private readonly Dictionary<string, GameObject> prefabsByName = new();
-    public static ZNetScene instance;
     public List<GameObject> m_prefabs = new();
 
     private void Awake()
     {
-        instance = this;
         foreach (GameObject prefab in m_prefabs) prefabsByName[prefab.name] = prefab;
     }
 

@@ -64,17 +64,15 @@ public sealed class GameObject : Object
     {
         if (!activeInHierarchy) return;
         foreach (Component component in components.ToList()) component.Wake();
-        foreach (Transform child in transform.children.ToList()) child.gameObject.Wake();
+        foreach (Transform child in transform.children) child.gameObject.Wake();
     }
 
     private protected override Object Copy(Transform parent)
     {
         GameObject copy = new(name + "(Clone)") { activeSelf = activeSelf };
-        copy.transform.localRotation = transform.localRotation;
         copy.transform.SetParent(parent, false);
         foreach (Component component in components) copy.components.Add(component.CopyTo(copy));
         foreach (Transform child in transform.children) child.gameObject.Copy(copy.transform).name = child.name;
-        copy.Wake();
         return copy;
     }
 }
@@ -119,7 +117,6 @@ public sealed class Transform : Component
 
     public Transform Find(string name) => children.FirstOrDefault(child => child.name == name);
 
-    // Without a renderer, world positions don't matter, so worldPositionStays changes nothing.
     public void SetParent(Transform parent, bool worldPositionStays)
     {
         this.parent?.children.Remove(this);
@@ -151,8 +148,8 @@ public sealed class MeshFilter : Component
 public sealed class Mesh : Object
 {
     private readonly List<int[]> submeshes = new();
-    public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
-    public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
+    public Vector3[] vertices { get; private set; }
+    public Vector2[] uv { get; set; }
     // Nothing is uploaded to a GPU here, so every mesh stays readable.
     public bool isReadable => true;
     public int subMeshCount => submeshes.Count;
@@ -267,7 +264,7 @@ public sealed class Texture2D : Texture
 
     public void ReadPixels(Rect source, int destX, int destY)
     {
-        RenderTexture active = RenderTexture.active!;
+        RenderTexture active = RenderTexture.active;
         for (int row = 0; row < (int)source.height; row++)
             Array.Copy(active.pixels, ((int)source.y + row) * active.width + (int)source.x, pixels, (destY + row) * width + destX, (int)source.width);
     }
