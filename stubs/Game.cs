@@ -48,9 +48,9 @@ public class ItemDrop : MonoBehaviour
 
         public class SharedData
         {
-            public string m_name = "";
-            public string m_description = "";
-            public Sprite[] m_icons = new Sprite[0];
+            public string m_name;
+            public string m_description;
+            public Sprite[] m_icons;
 
             internal SharedData Copy() => (SharedData)MemberwiseClone();
         }
@@ -67,14 +67,13 @@ public class Piece : MonoBehaviour
     public class Requirement
     {
         public ItemDrop m_resItem;
-        public int m_amount = 1;
+        public int m_amount;
     }
 }
 
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
     public CraftingStation m_craftingStation;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

@@ -49,7 +49,6 @@ public sealed class GameObject : Object
 
     public T[] GetComponentsInChildren<T>(bool includeInactive)
     {
-        if (!includeInactive && !activeInHierarchy) return Array.Empty<T>();
         return components.OfType<T>().Concat(transform.children.SelectMany(child => child.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
     }
 
@@ -100,9 +99,7 @@ public class Component : Object
     }
 }
 
-public class Behaviour : Component { }
-
-public class MonoBehaviour : Behaviour { }
+public class MonoBehaviour : Component { }
 
 public class ScriptableObject : Object
 {
@@ -183,7 +180,6 @@ public sealed class Material : Object
 {
     private readonly string[] properties;
     private Dictionary<string, object> values = new();
-    private HashSet<string> keywords = new();
     public Shader shader { get; }
 
     public Material(Shader shader, params string[] properties)
@@ -198,21 +194,20 @@ public sealed class Material : Object
     public Color GetColor(string name) => values.GetValueOrDefault(name) is Color color ? color : default;
     public void SetColor(string name, Color value) => values[name] = value;
     public void SetFloat(string name, float value) => values[name] = value;
-    public void EnableKeyword(string keyword) => keywords.Add(keyword);
-    public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+    public void EnableKeyword(string keyword) { }
+    public void DisableKeyword(string keyword) { }
 
     private protected override Object Copy(Transform parent)
     {
         Material copy = (Material)MemberwiseClone();
         copy.values = new(values);
-        copy.keywords = new(keywords);
         return copy;
     }
 }
 
 public enum TextureFormat { RGBA32 }
 
-public enum TextureWrapMode { Repeat, Clamp }
+public enum TextureWrapMode { Repeat }
 
 public enum RenderTextureFormat { ARGB32 }
 
