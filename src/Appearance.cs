@@ -174,7 +174,7 @@ internal static class Appearance
         Material? tire = null;
         foreach (Renderer renderer in renderers)
             foreach (Material material in renderer.sharedMaterials)
-                if (material && material.shader) { tire = material; break; }
+                if (!tire && material && material.shader) { tire = material; break; }
         if (!tire) throw new System.InvalidOperationException("No loaded material on Rubber's source prefab.");
 
         Material black = Object.Instantiate(tire);

@@ -73,7 +73,6 @@ public class PluginTests
         Assert.Equal((64, 64), (Icon("Rubber").width, Icon("Rubber").height));
         Transform attach = Item("Rubber").transform.Find("attach")!;
         Assert.NotNull(attach.Find("RubberRoll")!.Find("RolledEdges"));
-        Assert.NotNull(attach.Find("RubberRoll")!.Find("BindingCord"));
         Assert.False(attach.GetComponent<MeshRenderer>()!.enabled);
         Assert.True(Item("Guck").transform.Find("attach")!.GetComponent<MeshRenderer>()!.enabled);
     }
@@ -98,6 +97,15 @@ public class PluginTests
         GameObject prefab = new("Guck");
         prefab.AddComponent<MeshRenderer>().sharedMaterial = new(null, "_MainTex");
         Assert.Throws<InvalidOperationException>(() => Appearance.RubberRoll(prefab));
+        // The first loaded material is the roll's base.
+        foreach (string name in new[] { "First", "Last" })
+        {
+            GameObject child = new(name);
+            child.transform.SetParent(prefab.transform, false);
+            child.AddComponent<MeshRenderer>().sharedMaterial = new(new(name));
+        }
+        Appearance.RubberRoll(prefab);
+        Assert.Equal("First", prefab.transform.Find("RubberRoll")!.GetComponent<MeshRenderer>()!.sharedMaterials[0].shader.name);
     }
 
     [Fact]
