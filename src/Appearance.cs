@@ -62,11 +62,11 @@ internal static class Appearance
         }
     }
 
-    private static Color Recolor(Color original, bool guck, float hem)
+    private static Color Recolor(Color original, bool guck, float warp)
     {
         float tone = Mathf.Clamp01(original.grayscale);
         Color target = guck
-            ? Color.Lerp(new Color(.045f, .048f, .043f), new Color(.30f, .48f, .04f), hem)
+            ? Color.Lerp(new Color(.045f, .048f, .043f), new Color(.30f, .48f, .04f), warp)
             : Color.Lerp(new Color(.19f, .23f, .15f), new Color(.60f, .075f, .06f), 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.12f, .52f, tone)));
         // The brightness factor runs from .30 at black to 1.40 at white. For example, tone .5
         // gives .85.
