@@ -143,7 +143,7 @@ internal static class Appearance
 
     internal static Sprite RubberIcon()
     {
-        using Stream stream = typeof(Appearance).Assembly.GetManifestResourceStream("SwampCapes.RubberIcon.png")!
+        using Stream stream = typeof(Appearance).Assembly.GetManifestResourceStream("SwampCapes.RubberIcon.png")
             ?? throw new System.InvalidOperationException("Rubber icon asset is missing.");
         using MemoryStream buffer = new();
         stream.CopyTo(buffer);
